@@ -1,0 +1,10 @@
+namespace KaisukeUpdater
+{
+    public enum DatabaseType
+    {
+        MS_Access,
+        SQLServer,
+        MySQL,
+        SQLite
+    }
+}
