@@ -151,7 +151,7 @@ namespace KaisukeUpdater
             }
             catch (MySqlException ex)
             {
-                this.SetUpdateSyncFlag(false);
+                if (this.con.State == System.Data.ConnectionState.Open) this.SetUpdateSyncFlag(false);
                 this.bgWorker1.ReportProgress(0, ex.ToString());
                 return;
             }
