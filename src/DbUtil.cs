@@ -55,9 +55,14 @@ namespace KaisukeUpdater
             mc.Open();
 
             MySqlCommand mcm = new MySqlCommand(sql, mc);
-            mcm.ExecuteNonQuery();
-
-            mc.Close();
+            try
+            {
+                mcm.ExecuteNonQuery();
+            }
+            finally
+            {
+                mc.Close();
+            }
         }
 
     }

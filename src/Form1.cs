@@ -18,6 +18,7 @@ namespace KaisukeUpdater
 
         private bool btn1_enable = true;
         private bool update_none = true;
+        private bool sync_zone = false;
 
         private KaisukeConfig cfg;
 
@@ -123,13 +124,12 @@ namespace KaisukeUpdater
                     File.Delete(fileName);
                                         
                     //他端末のDB更新の待ちゲート
-                    while (this.GetUpdateSyncFlag())
+                    while (this.GetUpdateSyncFlag() || !this.SetUpdateSyncFlag(true))
                     {
                         Thread.Sleep(1000);
                     }
 
                     //同期zoneへ
-                    this.SetUpdateSyncFlag(true);
 
                     //DatabaseVerを取得して比較
                     int dbVer = GetDbVer();
@@ -149,17 +149,19 @@ namespace KaisukeUpdater
                     this.SetUpdateSyncFlag(false);
                 }
             }
-            catch (MySqlException ex)
+            catch (Exception)
             {
-                if (this.con.State == System.Data.ConnectionState.Open) this.SetUpdateSyncFlag(false);
-                this.bgWorker1.ReportProgress(0, ex.ToString());
-                return;
+                if (this.sync_zone) this.SetUpdateSyncFlag(false);
+                throw;
             }
-            this.con.Close();
-
-            if (sv_term)
+            finally
             {
-                sc.Start();
+                this.con.Close();
+
+                if (sv_term)
+                {
+                    sc.Start();
+                }
             }
         }
 
@@ -170,7 +172,11 @@ namespace KaisukeUpdater
 
         private void bgWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (this.update_none)
+            if (e.Error != null)
+            {
+                textBox1.Text += e.Error.ToString();
+            }
+            else if (this.update_none)
             {
                 textBox1.Text += "お使いのかいすけは最新の状態です。";
             }
@@ -350,7 +356,7 @@ namespace KaisukeUpdater
             return ret;
         }
 
-        private void SetUpdateSyncFlag(bool f)
+        private bool SetUpdateSyncFlag(bool f)
         {
             MySqlDataReader dr;
             dr = new MySqlCommand("show tables like 'upd_sync'", this.con).ExecuteReader();
@@ -367,7 +373,9 @@ namespace KaisukeUpdater
                 dr.Close();
             }
 
-            new MySqlCommand(f ? "update upd_sync set flag=1 where id=1" : "update upd_sync set flag=0 where id=1", this.con).ExecuteNonQuery();
+            //他端末が立てていれば立てずにfalseを返す
+            this.sync_zone = (new MySqlCommand(f ? "update upd_sync set flag=1 where id=1 and flag=0" : "update upd_sync set flag=0 where id=1", this.con).ExecuteNonQuery() > 0) && f;
+            return this.sync_zone;
         }
     }
 }

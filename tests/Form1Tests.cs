@@ -116,17 +116,46 @@ namespace KaisukeUpdater.Tests
             Assert.Contains("アップデート完了", Text(form));
             Assert.Equal("2", Sql("SELECT text FROM version WHERE id=1"));
             Assert.Equal("0", Sql("SELECT flag FROM upd_sync WHERE id=1"));
+
+            // 他端末が、この端末のフラグの確認から設定までの間にフラグを立てる
+            Publish("2\r\n3", "update version set text='3' where id=1;");
+            form = Open();
+            using (var other = new MySqlConnection(ConStr))
+            {
+                other.Open();
+                MySqlTransaction tx = other.BeginTransaction();
+                new MySqlCommand("UPDATE upd_sync SET flag=1 WHERE id=1", other, tx).ExecuteNonQuery();
+                ((Button)form.Controls["button1"]).PerformClick();
+                Pump(() => Sql("SELECT COUNT(*) FROM information_schema.processlist WHERE info LIKE 'update upd_sync%'") == "1", 30);
+                tx.Commit();
+            }
+            Pump(() => false, 3);
+            Assert.DoesNotContain("アップデート完了", Text(form));
+            Assert.Equal("2", Sql("SELECT text FROM version WHERE id=1"));
+            Sql("UPDATE upd_sync SET flag=0 WHERE id=1");
+            Pump(() => Done(form), 60);
+            Assert.Equal("3", Sql("SELECT text FROM version WHERE id=1"));
         }
 
         [Fact]
         public void DatabaseErrorsAreShownAndReleaseTheSyncFlag()
         {
             File.WriteAllText("config.xml", File.ReadAllText(Path.Combine(UpdateServer.Stubs, "config.xml")).Replace("<DbParam3>kaisuke<", "<DbParam3>wrong<"));
-            Assert.Contains("Access denied for user 'kaisuke'", Update(Open()));
+            string text = Update(Open());
+            Assert.Contains("Access denied for user 'kaisuke'", text);
+            Assert.DoesNotContain("最新の状態です", text);
 
             Install();
             Publish("2", "CREATE TABLE bad (;");
-            Assert.Contains("MySql.Data.MySqlClient.MySqlException", Update(Open()));
+            text = Update(Open());
+            Assert.Contains("MySql.Data.MySqlClient.MySqlException", text);
+            Assert.DoesNotContain("アップデート完了", text);
+            Assert.Equal("0", Sql("SELECT flag FROM upd_sync WHERE id=1"));
+
+            // 条件の true/false が抜けた update.sql
+            Install();
+            Publish("2", "exist-tbl bad;\r\nCREATE TABLE bad (id INT);");
+            Assert.Contains("IndexOutOfRangeException", Update(Open()));
             Assert.Equal("0", Sql("SELECT flag FROM upd_sync WHERE id=1"));
         }
 
@@ -170,12 +199,14 @@ namespace KaisukeUpdater.Tests
         {
             ((Button)form.Controls["button1"]).PerformClick();
             Pump(() => Done(form), 60);
+            Thread.Sleep(200);
+            Application.DoEvents();
             return Text(form);
         }
 
         private static bool Done(Form form)
         {
-            return Text(form).Contains("アップデート完了") || Text(form).Contains("最新の状態です");
+            return Text(form).Contains("アップデート完了") || Text(form).Contains("最新の状態です") || Text(form).Contains("Exception");
         }
 
         private static void Pump(Func<bool> until, int seconds)
