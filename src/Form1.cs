@@ -345,7 +345,7 @@ namespace KaisukeUpdater
             bool ret;
             if (dr.Read())
             {
-                ret = ((dr[0].ToString() == "1") ? true : false);
+                ret = (dr[0].ToString() == "1");
             }
             else
             {
