@@ -136,13 +136,13 @@ namespace KaisukeUpdater
 
                     if (int.Parse(list[i]) <= dbVer)
                     {
-                        if (File.Exists("update.sql")) File.Delete("update.sql");
+                        if (File.Exists(Program.sql_file)) File.Delete(Program.sql_file);
                         this.SetUpdateSyncFlag(false);
                         continue;
                     }
 
                     //update.sql実行
-                    if (File.Exists("update.sql"))
+                    if (File.Exists(Program.sql_file))
                     {
                         UpdateDB();
                     }
